@@ -1,0 +1,23 @@
+using System;
+
+namespace ImageReader.ISO9660.DirectoryRecords
+{
+	/// <summary>
+	/// These are bit flags, so test them with a mask rather than with equality.
+	/// </summary>
+	[Flags]
+	public enum DirectoryRecordFlags : byte
+	{
+		NONE = 0x00,
+
+		HIDDEN_FILE = 0x01,
+		DIRECTORY = 0x02,
+		ASSOCIATED_FILE = 0x04,
+		EXTENDED_ATTRIBUTE_RECORD = 0x08,
+		OWNER_AND_GROUP_PERMISSIONS = 0x0F,
+		RESERVED_FLAGS = 0x30,
+		NOT_FINAL_RECORD = 0x40,
+
+		ANY = 0xFF
+	}
+}
