@@ -18,4 +18,25 @@ namespace ImageReader.DiscSectors
 
 		int DataLength { get; }
 	}
+
+	/// <summary>
+	/// The geometry of a plain image: 2048-byte sectors that hold nothing but user data.
+	/// </summary>
+	public class CookedDiscSector : IDiscSector
+	{
+		public int Size
+		{
+			get { return 2048; }
+		}
+
+		public int DataOffset
+		{
+			get { return 0; }
+		}
+
+		public int DataLength
+		{
+			get { return 2048; }
+		}
+	}
 }

@@ -1,0 +1,101 @@
+using ImageReader.DiscSectors;
+using ImageReader.ImageReader;
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Xunit;
+
+namespace ImageReader.Tests
+{
+    public class DiscImageReaderTests
+    {
+        private static DiscImageReader Open(System.IO.Stream image, uint preGap = 0)
+        {
+            var reader = new DiscImageReader();
+            reader.Open(image, preGap, new CookedDiscSector());
+            return reader;
+        }
+
+        [Fact]
+        public void OpenReadsTheTreeAndCountsTheFilesOfEveryDirectory()
+        {
+            var reader = Open(TestImage.Standard());
+
+            Assert.Equal(DiscImageReaderStatus.OPENED, reader.Status);
+            Assert.Equal(2u, reader.NumberOfFiles);
+            Assert.Equal(150u, reader.TotalFileSize);
+            Assert.Equal(new[] { "DIR", "README.TXT;1" }, reader.RootDirectoryRecord.children.Select(child => child.Name));
+        }
+
+        [Fact]
+        public void PathsAreTheDirectoryPaths()
+        {
+            Assert.Equal(new[] { "/", "/DIR" }, Open(TestImage.Standard()).Paths);
+        }
+
+        [Fact]
+        public void GetDirectoryRecordFindsRecordsByAbsolutePath()
+        {
+            var reader = Open(TestImage.Standard());
+
+            Assert.Same(reader.RootDirectoryRecord, reader.GetDirectoryRecord("/"));
+            Assert.True(reader.GetDirectoryRecord("/DIR").IsDirectory);
+            Assert.Equal(21u, reader.GetDirectoryRecord("/DIR").Extent);
+            Assert.Equal(100u, reader.GetDirectoryRecord("/README.TXT;1").ExtentSize);
+            var file = reader.GetDirectoryRecord("/DIR/FILE.TXT;1");
+            Assert.Equal(31u, file.Extent);
+            Assert.Equal(50u, file.ExtentSize);
+            Assert.Equal("/DIR/FILE.TXT;1", file.FullPath);
+            Assert.True(reader.PathExist("/DIR/FILE.TXT;1"));
+
+            Assert.Null(reader.GetDirectoryRecord("/DIR/MISSING.TXT;1"));
+            Assert.False(reader.PathExist("/MISSING"));
+            Assert.Null(reader.GetDirectoryRecord(""));
+            Assert.Throws<NotSupportedException>(() => reader.GetDirectoryRecord("DIR"));
+        }
+
+        [Fact]
+        public void CloseDisposesTheImageAndTheGettersThenThrow()
+        {
+            var image = TestImage.Standard();
+            var reader = Open(image);
+
+            Assert.Throws<ObjectDisposedException>(() => reader.Open(TestImage.Standard(), 0, new CookedDiscSector()));
+            reader.Dispose();
+
+            Assert.Equal(DiscImageReaderStatus.CLOSED, reader.Status);
+            Assert.False(image.CanRead);
+            Assert.Throws<ObjectDisposedException>(() => reader.NumberOfFiles);
+            Assert.Throws<ObjectDisposedException>(() => reader.Paths);
+            Assert.Throws<ObjectDisposedException>(() => reader.GetDirectoryRecord("/"));
+        }
+
+        [Fact]
+        public void BadImagesAreRefusedAndTheReaderStaysClosed()
+        {
+            var noCD001 = TestImage.Standard();
+            noCD001.Position = 16 * 2048 + 1;
+            noCD001.WriteByte((byte) 'X');
+            var images = new System.IO.Stream[]
+            {
+                new DeflateStream(new MemoryStream(), CompressionMode.Decompress),
+                new MemoryStream(new byte[16 * 2048]),
+                noCD001,
+                TestImage.Standard(dirExtent: 1000)
+            };
+
+            foreach (var image in images)
+            {
+                var reader = new DiscImageReader();
+                Assert.Throws<DiscImageReaderException>(() => reader.Open(image, 0, new CookedDiscSector()));
+                Assert.Equal(DiscImageReaderStatus.CLOSED, reader.Status);
+            }
+
+            var loop = TestImage.Build(new CookedDiscSector(), 0, 2048, new byte[0],
+                                       TestImage.Directory(20, 20, TestImage.Record("DIR", 21, 2048, true)),
+                                       TestImage.Directory(21, 20, TestImage.Record("BACK", 20, 2048, true), TestImage.Record("FILE.TXT;1", 31, 50, false)));
+            Assert.Equal(1u, Open(loop).NumberOfFiles);
+        }
+    }
+}
