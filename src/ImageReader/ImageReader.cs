@@ -230,12 +230,10 @@ namespace ImageReader.ImageReader
                 var directories = ReadDirectories(primaryVolumeDescriptor, pathTable);
                 logger.DebugFormat("{0} {1} found in the file table", numberOfFiles, numberOfFiles > 1 ? "files" : "file");
 
-                // The path table parsed from the image maps every path to null, so
-                // GetDirectoryRecord can then return null even for paths that exist. The computed
-                // table maps each path to its record.
+                // Either table maps each path to its walked directory record.
                 if (ParsePathTable)
                 {
-                    pathTable = ReadPathTable(primaryVolumeDescriptor);
+                    pathTable = ReadPathTable(primaryVolumeDescriptor, directories);
                 }
                 else
                 {
@@ -315,7 +313,7 @@ namespace ImageReader.ImageReader
             return primaryVolumeDescriptor;
         }
 
-        private Dictionary<string, DirectoryRecord> ReadPathTable(PrimaryVolumeDescriptor PrimVolDesc)
+        private Dictionary<string, DirectoryRecord> ReadPathTable(PrimaryVolumeDescriptor PrimVolDesc, Dictionary<string, List<DirectoryRecord>> directories)
         {
             var offsetPathTable = 0;
             var pathLength = 0;
@@ -374,7 +372,10 @@ namespace ImageReader.ImageReader
                         
                         // Dictionary.Add throws on a duplicate path, and the whole open then
                         // fails.
-                        pathTable.Add(fullpath, null);
+                        // The entry's location is the extent of the directory it names.
+                        pathTable.Add(fullpath, location == PrimVolDesc.RootDirectoryRecord.Extent
+                            ? PrimVolDesc.RootDirectoryRecord
+                            : directories.Values.SelectMany(records => records).FirstOrDefault(record => record.IsDirectory && record.Extent == location));
                         pathList.Add(fullpath);
 
                         logger.DebugFormat("Path {0} located at LBA {1}", fullpath, location);
@@ -403,7 +404,7 @@ namespace ImageReader.ImageReader
             // An empty or unreadable table still yields the root, so lookups have at least one
             // key.
             if (pathTable.Count == 0) {
-                pathTable.Add(DirectoryRecord.ROOT_DIRECTORY_NAME, null);
+                pathTable.Add(DirectoryRecord.ROOT_DIRECTORY_NAME, PrimVolDesc.RootDirectoryRecord);
             }
 
             return pathTable;
@@ -539,12 +540,15 @@ namespace ImageReader.ImageReader
 
         private Dictionary<string, DirectoryRecord> ComputePathTable(Dictionary<string, List<DirectoryRecord>> directories)
         {
-            var pathTable = new Dictionary<string, DirectoryRecord>();
+            var pathTable = new Dictionary<string, DirectoryRecord>
+            {
+                { DirectoryRecord.ROOT_DIRECTORY_NAME, primaryVolumeDescriptor.RootDirectoryRecord }
+            };
 
             foreach (var entry in directories)
             {
-				// Only directories are added, keyed by FullPath. Each parent is added before its
-				// child, so the root gets an entry once any subdirectory exists.
+				// Only directories are added, keyed by FullPath. The root is always there, and each
+				// parent is added before its child.
 				foreach (var child in entry.Value.FindAll(( DirectoryRecord dr )=>dr.IsDirectory))
                 {
                         if (!pathTable.Keys.Contains(child.ParentDirectory.FullPath))

@@ -56,6 +56,29 @@ namespace ImageReader.Tests
         }
 
         [Fact]
+        public void AnImageWithFilesOnlyInTheRootHasTheRootPath()
+        {
+            var reader = Open(TestImage.Build(new CookedDiscSector(), 0, 2048, new byte[0],
+                                              TestImage.Directory(20, 20, TestImage.Record("README.TXT;1", 30, 100, false))));
+
+            Assert.Equal(new[] { "/" }, reader.Paths);
+            Assert.Equal(30u, reader.GetDirectoryRecord("/README.TXT;1").Extent);
+            Assert.True(reader.PathExist("/README.TXT;1"));
+        }
+
+        [Fact]
+        public void TheParsedPathTableMapsItsPathsToTheWalkedDirectories()
+        {
+            var reader = new DiscImageReader { ParsePathTable = true };
+            reader.Open(TestImage.Standard(), 0, new CookedDiscSector());
+
+            Assert.Equal(new[] { "/", "/DIR" }, reader.Paths);
+            Assert.Equal(21u, reader.GetDirectoryRecord("/DIR").Extent);
+            Assert.True(reader.PathExist("/DIR"));
+            Assert.Equal(31u, reader.GetDirectoryRecord("/DIR/FILE.TXT;1").Extent);
+        }
+
+        [Fact]
         public void CloseDisposesTheImageAndTheGettersThenThrow()
         {
             var image = TestImage.Standard();
