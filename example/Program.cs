@@ -15,15 +15,23 @@ namespace ImageReader.Example
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: example IMAGE");
+                Console.Error.WriteLine("usage: example IMAGE [mode1|mode2 [PREGAP]]");
                 return 2;
             }
+
+            IDiscSector discSector = new CookedDiscSector();
+            if (args.Length > 1)
+            {
+                discSector = new RawDiscSector("mode1".Equals(args[1]) ? CDROMDataModeType.MODE1_RAW : CDROMDataModeType.MODE2_RAW);
+            }
+
+            var preGap = args.Length > 2 ? uint.Parse(args[2]) : 0;
 
             using (var reader = new DiscImageReader())
             {
                 try
                 {
-                    reader.Open(File.OpenRead(args[0]), 0, new CookedDiscSector());
+                    reader.Open(File.OpenRead(args[0]), preGap, discSector);
                 }
                 catch (Exception exception) when (exception is IOException || exception is DiscImageReaderException)
                 {

@@ -39,4 +39,33 @@ namespace ImageReader.DiscSectors
 			get { return 2048; }
 		}
 	}
+
+	/// <summary>
+	/// The geometry of a raw image: 2352-byte sectors whose 2048 bytes of user data follow the 12
+	/// sync bytes and the 4-byte header, and in Mode 2 (Form 1) the 8-byte subheader too.
+	/// </summary>
+	public class RawDiscSector : IDiscSector
+	{
+		private readonly CDROMDataModeType mode;
+
+		public RawDiscSector(CDROMDataModeType mode)
+		{
+			this.mode = mode;
+		}
+
+		public int Size
+		{
+			get { return 2352; }
+		}
+
+		public int DataOffset
+		{
+			get { return mode == CDROMDataModeType.MODE1_RAW ? 16 : 24; }
+		}
+
+		public int DataLength
+		{
+			get { return 2048; }
+		}
+	}
 }

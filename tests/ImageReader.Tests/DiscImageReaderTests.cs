@@ -10,10 +10,10 @@ namespace ImageReader.Tests
 {
     public class DiscImageReaderTests
     {
-        private static DiscImageReader Open(System.IO.Stream image, uint preGap = 0)
+        private static DiscImageReader Open(System.IO.Stream image)
         {
             var reader = new DiscImageReader();
-            reader.Open(image, preGap, new CookedDiscSector());
+            reader.Open(image, 0, new CookedDiscSector());
             return reader;
         }
 
@@ -56,9 +56,23 @@ namespace ImageReader.Tests
         }
 
         [Fact]
+        public void ARawMode2ImageWithAPreGapOpens()
+        {
+            var image = TestImage.Build(2352, 24, 150, 4096, new byte[0],
+                                        TestImage.Directory(170, 170, TestImage.Record("README.TXT;1", 180, 100, false)),
+                                        TestImage.Record("LATE.TXT;1", 181, 70, false));
+            var reader = new DiscImageReader();
+            reader.Open(image, 150, new RawDiscSector(CDROMDataModeType.MODE2_RAW));
+
+            var late = reader.GetDirectoryRecord("/LATE.TXT;1");
+            Assert.Equal(181u, late.Extent);
+            Assert.Equal(70u, late.ExtentSize);
+        }
+
+        [Fact]
         public void AnImageWithFilesOnlyInTheRootHasTheRootPath()
         {
-            var reader = Open(TestImage.Build(new CookedDiscSector(), 0, 2048, new byte[0],
+            var reader = Open(TestImage.Build(2048, 0, 0, 2048, new byte[0],
                                               TestImage.Directory(20, 20, TestImage.Record("README.TXT;1", 30, 100, false))));
 
             Assert.Equal(new[] { "/" }, reader.Paths);
@@ -115,7 +129,11 @@ namespace ImageReader.Tests
                 Assert.Equal(DiscImageReaderStatus.CLOSED, reader.Status);
             }
 
-            var loop = TestImage.Build(new CookedDiscSector(), 0, 2048, new byte[0],
+            var rootBelowPreGap = new DiscImageReader();
+            Assert.Throws<DiscImageReaderException>(() => rootBelowPreGap.Open(TestImage.Standard(), 21, new CookedDiscSector()));
+            Assert.Equal(DiscImageReaderStatus.CLOSED, rootBelowPreGap.Status);
+
+            var loop = TestImage.Build(2048, 0, 0, 2048, new byte[0],
                                        TestImage.Directory(20, 20, TestImage.Record("DIR", 21, 2048, true)),
                                        TestImage.Directory(21, 20, TestImage.Record("BACK", 20, 2048, true), TestImage.Record("FILE.TXT;1", 31, 50, false)));
             Assert.Equal(1u, Open(loop).NumberOfFiles);

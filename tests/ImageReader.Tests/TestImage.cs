@@ -1,4 +1,3 @@
-using ImageReader.DiscSectors;
 using System;
 using System.IO;
 using System.Linq;
@@ -9,12 +8,12 @@ namespace ImageReader.Tests
     /// <summary>
     /// Builds ISO 9660 images in memory: the primary volume descriptor at the image's sector 16,
     /// the type-L path table at sector 18, and the given sectors from sector 20 on, the root
-    /// directory first. Every 2048 bytes of data are wrapped into one sector of the geometry, whose
-    /// other bytes are 0xFF. Extents are absolute LBAs, so an image sector lies at LBA preGap + it.
+    /// directory first. Every 2048 bytes of data are wrapped into one sectorSize-byte sector at
+    /// dataOffset, whose other bytes are 0xFF. Extents are absolute LBAs, so an image sector lies at LBA preGap + it.
     /// </summary>
     internal static class TestImage
     {
-        public static MemoryStream Build(IDiscSector geometry, uint preGap, uint rootSize, byte[] pathTable, params byte[][] sectors)
+        public static MemoryStream Build(int sectorSize, int dataOffset, uint preGap, uint rootSize, byte[] pathTable, params byte[][] sectors)
         {
             var data = new byte[(20 + sectors.Length) * 2048];
             Encoding.ASCII.GetBytes("\u0001CD001\u0001").CopyTo(data, 16 * 2048);
@@ -27,10 +26,10 @@ namespace ImageReader.Tests
                 sectors[i].CopyTo(data, (20 + i) * 2048);
             }
 
-            var image = Enumerable.Repeat((byte) 0xFF, data.Length / 2048 * geometry.Size).ToArray();
+            var image = Enumerable.Repeat((byte) 0xFF, data.Length / 2048 * sectorSize).ToArray();
             for (var sector = 0; sector < data.Length / 2048; sector++)
             {
-                Array.Copy(data, sector * 2048, image, sector * geometry.Size + geometry.DataOffset, 2048);
+                Array.Copy(data, sector * 2048, image, sector * sectorSize + dataOffset, 2048);
             }
 
             return new MemoryStream(image);
@@ -42,7 +41,7 @@ namespace ImageReader.Tests
         public static MemoryStream Standard(uint dirExtent = 21)
         {
             var pathTable = PathTableEntry("\0", 20, 1).Concat(PathTableEntry("DIR", 21, 1)).ToArray();
-            return Build(new CookedDiscSector(), 0, 2048, pathTable,
+            return Build(2048, 0, 0, 2048, pathTable,
                          Directory(20, 20, Record("DIR", dirExtent, 2048, true), Record("README.TXT;1", 30, 100, false)),
                          Directory(21, 20, Record("FILE.TXT;1", 31, 50, false)));
         }
