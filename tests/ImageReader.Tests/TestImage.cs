@@ -9,7 +9,7 @@ namespace ImageReader.Tests
     /// Builds ISO 9660 images in memory: the primary volume descriptor at the image's sector 16,
     /// the type-L path table at sector 18, and the given sectors from sector 20 on, the root
     /// directory first. Every 2048 bytes of data are wrapped into one sectorSize-byte sector at
-    /// dataOffset, whose other bytes are 0xFF. Extents are absolute LBAs, so an image sector lies at LBA preGap + it.
+    /// dataOffset, whose other bytes are 0xFF. Extents are absolute: image sector i is LBA preGap + i.
     /// </summary>
     internal static class TestImage
     {
