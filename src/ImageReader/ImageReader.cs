@@ -38,7 +38,7 @@ namespace ImageReader.ImageReader
 
         private DiscImageReaderStatus status;
 
-        private uint totalFileSize;
+        private ulong totalFileSize;
 
         public DiscImageReader()
         {
@@ -65,7 +65,7 @@ namespace ImageReader.ImageReader
             }
         }
 
-        public uint TotalFileSize
+        public ulong TotalFileSize
         {
             get
             {
@@ -488,8 +488,7 @@ namespace ImageReader.ImageReader
                             }
                             else
                             {
-                                // The total is a uint sum of file sizes and wraps silently past 4
-                                // GiB.
+                                // The total is a ulong sum of file sizes, so it does not wrap.
                                 totalFileSize += child.ExtentSize;
                                 numberOfFiles++;
                             }

@@ -1,5 +1,6 @@
 using ImageReader.DiscSectors;
 using ImageReader.ImageReader;
+using ImageReader.ISO9660.DirectoryRecords;
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -41,6 +42,7 @@ namespace ImageReader.Tests
 
             Assert.Same(reader.RootDirectoryRecord, reader.GetDirectoryRecord("/"));
             Assert.True(reader.GetDirectoryRecord("/DIR").IsDirectory);
+            Assert.Equal(DirectoryRecordFlags.NONE, reader.GetDirectoryRecord("/DIR").Flags & DirectoryRecordFlags.OWNER_AND_GROUP_PERMISSIONS);
             Assert.Equal(21u, reader.GetDirectoryRecord("/DIR").Extent);
             Assert.Equal(100u, reader.GetDirectoryRecord("/README.TXT;1").ExtentSize);
             var file = reader.GetDirectoryRecord("/DIR/FILE.TXT;1");
