@@ -319,7 +319,7 @@ namespace ImageReader.ImageReader
             var pathLength = 0;
             ushort pindex;
             uint location;
-            var currentFile = string.Empty;
+            var directoryName = string.Empty;
             var pathTable = new Dictionary<string, DirectoryRecord>();
             var pathList = new List<string>();
 
@@ -349,13 +349,13 @@ namespace ImageReader.ImageReader
                     location = BitConverter.ToUInt32(pathTableByte, offsetPathTable + 2);
                     pindex = BitConverter.ToUInt16(pathTableByte, offsetPathTable + 6);
                     // The location is read at +2 and the parent index at +6, both little-endian.
-                    currentFile = Encoding.Default.GetString(pathTableByte, offsetPathTable + 8, pathLength);
+                    directoryName = Encoding.Default.GetString(pathTableByte, offsetPathTable + 8, pathLength);
 
-                    if (!string.IsNullOrEmpty(currentFile))
+                    if (!string.IsNullOrEmpty(directoryName))
                     {
-                        if (DirectoryRecord.ROOT_OR_SELF_DIRECTORY_FILE_IDENTIFIER == (byte)currentFile[0])
+                        if (DirectoryRecord.ROOT_OR_SELF_DIRECTORY_FILE_IDENTIFIER == (byte)directoryName[0])
                         {
-                            currentFile = DirectoryRecord.ROOT_DIRECTORY_NAME;
+                            directoryName = DirectoryRecord.ROOT_DIRECTORY_NAME;
                         }
                         string parent;
 
@@ -368,7 +368,7 @@ namespace ImageReader.ImageReader
                             parent = DirectoryRecord.ROOT_DIRECTORY_NAME;
                         }
 
-                        var fullpath = Path.Combine(parent, currentFile);
+                        var fullpath = Path.Combine(parent, directoryName);
                         
                         // Dictionary.Add throws on a duplicate path, and the whole open then
                         // fails.
@@ -450,14 +450,14 @@ namespace ImageReader.ImageReader
                 var directoryList = new List<DirectoryRecord>();
 
                 //Read the directory record location on the iso file
-                var fileStream = new DiscSectorStream(
+                var directoryStream = new DiscSectorStream(
                     image, 
                     discSector,
                     directoryRecord.Extent - preGap,
                     directoryRecord.ExtentSize,
                     false);
 
-                fileStream.Read(extent, 0, (int) directoryRecord.ExtentSize);
+                directoryStream.Read(extent, 0, (int) directoryRecord.ExtentSize);
 
                 var offset = 0;
                 ushort length;
